@@ -139,6 +139,11 @@ public static class Program
         }
 
         // The window opens only when no command-line mode above matched.
+        return Window();
+    }
+
+    static int Window()
+    {
         var app = new App();
         app.InitializeComponent();
         return app.Run();

@@ -42,6 +42,9 @@ public sealed class DnsReply
 /// query goes out as we say.</summary>
 public static class DnsWire
 {
+    /// <summary>The response codes the checks read.</summary>
+    public const int NoError = 0, ServFail = 2, NxDomain = 3;
+
     /// <summary>Names that are not ASCII, written the way the network wants.</summary>
     public static string Ascii(string name)
     {
@@ -201,7 +204,7 @@ public static class DnsWire
     private static ushort NewId() => (ushort)RandomNumberGenerator.GetInt32(1, 65536);
 
     /// <summary>UDP, which is almost everything.</summary>
-    public static DnsReply Udp(IPAddress server, string name, ushort type, int timeoutMs = 2000, bool dnssec = false)
+    public static DnsReply Udp(IPAddress server, string name, ushort type = Rr.A, int timeoutMs = 2000, bool dnssec = false)
     {
         var r = new DnsReply();
         try

@@ -19,7 +19,7 @@ public static class Rr
     };
 
     /// <summary>The record types offered for asking.</summary>
-    public static readonly (string Label, ushort Type)[] Askable = [("A", A), ("AAAA", AAAA), ("CNAME", CNAME), ("MX", MX), ("TXT", TXT), ("NS", NS)];
+    public static readonly (string Name, ushort Type)[] Askable = [("A", A), ("AAAA", AAAA), ("CNAME", CNAME), ("MX", MX), ("TXT", TXT), ("NS", NS)];
 }
 
 /// <summary>One record from a DNS answer.</summary>

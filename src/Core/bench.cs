@@ -63,7 +63,7 @@ public static class Bench
         public int Fake = -1;
     }
 
-    public static List<Result> Run(IReadOnlyList<Service> services, Action<Progress> report, CancellationToken stop)
+    public static List<Result> Run(IReadOnlyList<Service> services, Action<Progress>? report = null, CancellationToken stop = default)
     {
         int done = 0, total;
         var lanes = new List<Lane>();

@@ -142,8 +142,8 @@ public sealed class HistoryPage : PageBase
         Format = v => v.ToString("0") + " ms", Height = 220,
     };
     readonly LineChart _failChart = new() { Format = v => v.ToString("0") + "%", Height = 120, YMin = 0, YMax = 100 };
-    readonly Cells _incidents = new(("From", 1.2), ("Until", 1.2), ("Lasted", .7), ("What", 1.1), ("DNS in use", 1.8), ("Slowest", .8, true));
-    readonly Cells _changes = new(("When", 1), ("Adapter", .9), ("Was", 2), ("Now", 2), ("By", 1.1));
+    readonly Cells _incidents = new(("From", 1.2, false), ("Until", 1.2, false), ("Lasted", .7, false), ("What", 1.1, false), ("DNS in use", 1.8, false), ("Slowest", .8, true));
+    readonly Cells _changes = new(("When", 1, false), ("Adapter", .9, false), ("Was", 2, false), ("Now", 2, false), ("By", 1.1, false));
     readonly System.Windows.Controls.TextBlock _exportNote = Kit.T("", 12.5, Kit.Dim);
     int _days = 1;
 
