@@ -80,3 +80,33 @@ public class CommandLineTests : Harness
         Assert.True(File.Exists(Path.Combine(dir, "signpost-history.csv")));
     }
 }
+
+public class SwitchingTests : Harness
+{
+    [Fact]
+    public void RestoreWithNothingStoredHasNothingToPutBack()
+    {
+        Assert.Equal(0, Program.Main(["--restore"]));
+        Assert.Contains("Restore: Signpost has not changed any DNS settings, so there is nothing to put back.", Logged);
+    }
+
+    [Fact]
+    public void SwitchToAKeyThatNamesNoServiceFails()
+    {
+        Assert.Equal(1, Program.Main(["--switch", "no-such-service"]));
+        Assert.Contains("no service called \"no-such-service\"", Logged);
+    }
+
+    [Fact]
+    public void TheHelperRefusesAFileOutsideAJobsFolder()
+    {
+        string file = Path.Combine(Dir, "x.job.json");
+        File.WriteAllText(file, "{\"Op\":\"restore\"}");
+
+        Assert.Equal(1, Program.Main(["--helper", file]));
+
+        var result = JsonSerializer.Deserialize<JobResult>(File.ReadAllText(file + ".result"))!;
+        Assert.False(result.Ok);
+        Assert.Equal("The change could not be made: Not a Signpost job file.", result.Message);
+    }
+}

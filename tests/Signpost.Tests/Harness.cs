@@ -29,7 +29,7 @@ public abstract class Harness : IDisposable
         return db.Custom().Last().Key;
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(Dir, true); } catch { }
