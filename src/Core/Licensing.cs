@@ -3,14 +3,15 @@ using Mint.Client;
 namespace Signpost.Core;
 
 /// <summary>The licence as the program sees it: the client over the data folder, and the last
-/// status it gave.</summary>
+/// status it gave, read afresh while that is a trial so that the trial's end is seen.</summary>
 public static class Licensing
 {
     static volatile LicenceStatus? _status;
 
     public static MintClient Client => new(Paths.LicenceDir);
 
-    public static LicenceStatus Status => _status ??= Client.LocalStatus();
+    public static LicenceStatus Status =>
+        _status is { State: not LicenceState.Trial } known ? known : _status = Client.LocalStatus();
 
     /// <summary>Raised after Set, so the pages showing the licence render again.</summary>
     public static event Action? Changed;

@@ -13,7 +13,6 @@ public class LicenceTests : Harness
         Assert.Contains("Licence: Trial | full features: True", Logged);
 
         File.WriteAllText(Path.Combine(Paths.LicenceDir, "trial"), (Fmt.Now - 15 * 86400L).ToString());
-        Licensing.Reload();
         string file = Path.Combine(Dir, "bench.json");
 
         Assert.Equal(2, Program.Main(["--licence"]));
