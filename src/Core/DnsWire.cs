@@ -142,7 +142,7 @@ public static class DnsWire
                 var qn = ReadName(b, len, ref pos);
                 // Skips type and class; only the type is checked, and only for the first question.
                 int qt = (b[pos] << 8) | b[pos + 1]; pos += 4;
-                if (q == 0 && (qt != type || !qn.Equals(Ascii(name), StringComparison.OrdinalIgnoreCase))) return false;
+                if (q == 0 && (qt != type || !Ascii(qn).Equals(Ascii(name), StringComparison.OrdinalIgnoreCase))) return false;
             }
             into.Truncated = (b[2] & 0x02) != 0;
             into.Ad = (b[3] & 0x20) != 0;

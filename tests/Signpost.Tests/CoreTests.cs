@@ -81,6 +81,7 @@ public class MeasuringTests : Harness
         Assert.Equal("2001:db8::1", Assert.Single(DnsWire.Ask(dns, "google.com", Rr.AAAA).Answers).Data);
         var missing = DnsWire.Ask(dns, "no-such-name.example", Rr.A);
         Assert.Equal(("No such name", DnsWire.NxDomain, true), (missing.RcodeName, missing.Rcode, missing.Answered));
+        Assert.True(DnsWire.Ask(dns, ".", Rr.NS).Arrived);
         Assert.False(DnsWire.Ask(IPAddress.Parse(Silent), "google.com", Rr.A).Arrived);
     }
 
