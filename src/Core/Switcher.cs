@@ -206,6 +206,7 @@ public static class Switcher
         // exactly the adapters tried so far, including the one that failed.
         var touched = new List<(AdapterInfo Adapter, DnsConfig Old)>();
         var added = new List<DohEntry>();
+        var stale = new List<DohEntry>();
         var db = new Db();
         try
         {
@@ -215,10 +216,11 @@ public static class Switcher
 
             string RollBack()
             {
-                if (Adapters.EncryptedDnsSupported && added.Count > 0)
+                if (Adapters.EncryptedDnsSupported && (added.Count > 0 || stale.Count > 0))
                 {
                     Adapters.Unencrypt(added, result.Log);
-                    db.SetState("encrypted", encrypted);   // back to what was there before
+                    // Back to what was there before: the earlier entries taken back are registered again.
+                    db.SetState("encrypted", encrypted.Except(stale).Concat(Adapters.Encrypt(stale, result.Log)).ToList());
                 }
                 // Every adapter is put back even if some fail; only non-empty problem texts are
                 // kept.
@@ -227,14 +229,17 @@ public static class Switcher
                 return string.Join(" ", putBack);
             }
 
+            // A target that cannot be changed puts back the adapters changed before it, then ends the job.
+            Exception Undone(string message) { RollBack(); return new InvalidOperationException(message); }
+
             foreach (var target in job.Targets)
             {
                 var adapter = adapters.FirstOrDefault(a => a.Id == target.AdapterId)
-                              ?? throw new InvalidOperationException("An adapter chosen for the change is no longer there.");
+                              ?? throw Undone("An adapter chosen for the change is no longer there.");
                 // Addresses are checked before this adapter is changed.
                 foreach (var a in target.Wanted.V4.Concat(target.Wanted.V6))
                     if (!Net.IsIp(a, out _))
-                        throw new InvalidOperationException("\"" + a + "\" is not an address.");
+                        throw Undone("\"" + a + "\" is not an address.");
                 touched.Add((adapter, Adapters.ReadConfig(adapter.Id)));
                 var failed = Adapters.Apply(adapter, target.Wanted, result.Log);
                 if (failed != "")
@@ -255,7 +260,7 @@ public static class Switcher
                 // Duplicate addresses across targets are registered once, keeping the first entry.
                 var wanted = job.Targets.SelectMany(t => t.Wanted.Doh).GroupBy(d => d.Address)
                     .Select(g => g.First()).ToList();
-                var stale = encrypted.Where(e => wanted.All(w => w.Address != e.Address)).ToList();
+                stale = encrypted.Where(e => wanted.All(w => w.Address != e.Address)).ToList();
                 if (stale.Count > 0) Adapters.Unencrypt(stale, result.Log);
                 added = Adapters.Encrypt(wanted.Where(w => encrypted.All(e => e.Address != w.Address)).ToList(), result.Log);
                 // Stored state is what was kept plus what Windows accepted. Example: earlier {A,
