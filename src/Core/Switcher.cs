@@ -210,8 +210,8 @@ public static class Switcher
         var db = new Db();
         try
         {
-            // Snapshot of Signpost's own earlier registrations; RollBack writes this snapshot
-            // back.
+            // Snapshot of Signpost's own earlier registrations; RollBack puts this snapshot back,
+            // registering again the entries the change took back.
             var encrypted = db.GetState<List<DohEntry>>("encrypted") ?? new List<DohEntry>();
 
             string RollBack()
