@@ -146,9 +146,8 @@ public static class Bench
 
         Each("Checking for made-up answers", lane =>
         {
-            // Type 1 is A, type 5 is CNAME.
-            static bool Real(DnsReply r) => r.Arrived && r.Rcode == 0 &&
-                r.Answers.Any(x => x.Type is 1 or 5);
+            static bool Real(DnsReply r) => r.Arrived && r.Rcode == DnsWire.NoError &&
+                r.Answers.Any(x => x.Type is Rr.A or Rr.CNAME);
             var nx1 = Checked(lane, DnsWire.RandomLabel(18) + ".com");
             var nx2 = Checked(lane, DnsWire.RandomLabel(18) + ".org");
             // One real A or CNAME answer for a random name is enough to mark made-up answers; a
@@ -293,7 +292,7 @@ public static class Bench
         string url = s.Doh != "" ? DnsWire.DohUrl(s.Doh)
             : $"https://{(address.AddressFamily == AddressFamily.InterNetworkV6 ? $"[{address}]" : address.ToString())}/dns-query";
         // Any failure, including a timeout or certificate error, counts as no DoH support.
-        try { return DnsWire.Doh(url, address, "example.com", 1, 4000).GetAwaiter().GetResult().Answered; }
+        try { return DnsWire.Doh(url, address, "example.com", Rr.A, 4000).GetAwaiter().GetResult().Answered; }
         catch { return false; }
     }
 }

@@ -29,7 +29,7 @@ public sealed class DnsReply
     /// <summary>
     /// "No such name" still counts as an answer: the server worked, the name simply does not exist.
     /// </summary>
-    public bool Answered => Arrived && (Rcode == 0 || Rcode == 3);
+    public bool Answered => Arrived && (Rcode == DnsWire.NoError || Rcode == DnsWire.NxDomain);
 
     public string RcodeName => !Arrived ? (Error == "" ? "No reply" : Error) : Rcode switch
     {
@@ -89,7 +89,7 @@ public static class DnsWire
         ms.WriteByte(0); U16(type); U16(1);
         // OPT record: root owner, type 41, 1232-byte UDP payload, extended rcode and version 0,
         // and the DO bit (0x8000) that asks for DNSSEC records.
-        if (dnssec) { ms.WriteByte(0); U16(41); U16(1232); ms.WriteByte(0); ms.WriteByte(0); U16(0x8000); U16(0); }
+        if (dnssec) { ms.WriteByte(0); U16(Rr.OPT); U16(1232); ms.WriteByte(0); ms.WriteByte(0); U16(0x8000); U16(0); }
         return ms.ToArray();
     }
 
@@ -165,12 +165,12 @@ public static class DnsWire
                 {
                     // An A or AAAA record of the wrong length falls through to the byte-count
                     // form.
-                    case 1 when dl == 4: data = new IPAddress(b.AsSpan(pos, 4)).ToString(); break;
-                    case 28 when dl == 16: data = new IPAddress(b.AsSpan(pos, 16)).ToString(); break;
-                    case 2: case 5: case 12: data = ReadName(b, len, ref here); break;
-                    case 15: data = (b[pos] << 8 | b[pos + 1]) + " " + ReadNameAt(b, len, pos + 2); break;
-                    case 16: data = Txt(b, pos, dl); break;
-                    case 6: data = ReadName(b, len, ref here); break;
+                    case Rr.A when dl == 4: data = new IPAddress(b.AsSpan(pos, 4)).ToString(); break;
+                    case Rr.AAAA when dl == 16: data = new IPAddress(b.AsSpan(pos, 16)).ToString(); break;
+                    case Rr.NS: case Rr.CNAME: case Rr.PTR: data = ReadName(b, len, ref here); break;
+                    case Rr.MX: data = (b[pos] << 8 | b[pos + 1]) + " " + ReadNameAt(b, len, pos + 2); break;
+                    case Rr.TXT: data = Txt(b, pos, dl); break;
+                    case Rr.SOA: data = ReadName(b, len, ref here); break;
                     default: data = "(" + dl + " bytes)"; break;
                 }
                 rec.Data = data;

@@ -70,19 +70,19 @@ public sealed class Recorder
 		int sent = 0, failed = 0;
 		for (int i = 0; i < 3; i++)
 		{
-			// Type 1 asks for an A record; each lookup waits up to 2000 ms.
-			var reply = DnsWire.Udp(target, Bench.Popular[_turn++ % Bench.Popular.Length], 1, 2000, false);
+			// Each lookup waits up to 2000 ms.
+			var reply = DnsWire.Udp(target, Bench.Popular[_turn++ % Bench.Popular.Length], Rr.A, 2000, false);
 			sent++; if (reply.Answered) cachedSamples.Add(reply.Ms); else failed++;
 		}
 		// A random name under a common parent, which the server cannot have cached.
-		var probe = DnsWire.Udp(target, DnsWire.RandomLabel(12) + "." + Bench.Parents[_turn % Bench.Parents.Length], 1, 2000, false);
+		var probe = DnsWire.Udp(target, DnsWire.RandomLabel(12) + "." + Bench.Parents[_turn % Bench.Parents.Length], Rr.A, 2000, false);
 		sent++; if (probe.Answered) uncached = probe.Ms; else failed++;
 		// With no answered lookups the median is NaN, which never counts as slow.
 		double cached = Bench.Percentile(cachedSamples, 50);
 		// Three or more of the four lookups failing is a failure; otherwise a cached median above the slow threshold is slow.
 		string status = failed >= 3 ? "fail" : !double.IsNaN(cached) && cached > cfg.SlowMs ? "slow" : "ok";
 		// A failure is called "offline" when no other public server answers either, so the person is told the connection is down rather than to change DNS.
-		if (status == "fail" && Dev.FakeServer == null && !new[] { "1.1.1.1", "8.8.8.8" }.Any(other => !other.Equals(address) && DnsWire.Udp(IPAddress.Parse(other), "example.com", 1, 1500, false).Answered)) status = "offline";
+		if (status == "fail" && Dev.FakeServer == null && !new[] { "1.1.1.1", "8.8.8.8" }.Any(other => !other.Equals(address) && DnsWire.Udp(IPAddress.Parse(other), "example.com", Rr.A, 1500, false).Answered)) status = "offline";
 		// Time is retaken because the lookups can take several seconds.
 		ts = Fmt.Now;
 		db.AddSample(new Sample { Ts = ts, Server = address, Service = name, Sent = sent, Failed = failed, Cached = cached, Uncached = uncached, Status = status });

@@ -25,7 +25,7 @@ public sealed class LookupPage : PageBase
     {
         _name    = Inputs.Box(320, "A name to look up, such as example.com");
         _go      = new System.Windows.Controls.Button { Content = "Look up", MinWidth = 110 };
-        _types   = Kit.Pills(Rr.Askable.Select(t => (t.Name, (int)t.Type)).ToArray(), 1, v => _type = (ushort)v);
+        _types   = Kit.Pills(Rr.Askable.Select(t => (t.Name, (int)t.Type)).ToArray(), Rr.A, v => _type = (ushort)v);
         _services = new System.Windows.Controls.WrapPanel();
         _answers = new System.Windows.Controls.Primitives.UniformGrid { Columns = 3 };
         _note    = Kit.T("", 12.5, Kit.Dim, wrap: true);
@@ -109,7 +109,7 @@ public sealed class LookupPage : PageBase
         stack.Children.Add(Kit.T(s.Primary + (r.Arrived ? "   ·   " + Fmt.Ms(r.Ms) : ""), 12, Kit.Dim));
         // An arrived reply with code 0 but no records is shown as "No … record"; NXDOMAIN is
         // coloured as a warning rather than a failure because the service did answer.
-        var state = Kit.T(r.Arrived && r.Rcode == 0 && r.Answers.Count == 0 ? "No " + Rr.Name(type) + " record" : r.RcodeName,
+        var state = Kit.T(r.Arrived && r.Rcode == DnsWire.NoError && r.Answers.Count == 0 ? "No " + Rr.Name(type) + " record" : r.RcodeName,
             12.5, r.Answered ? (r.Rcode == DnsWire.NxDomain ? Kit.Watch : Kit.Good) : Kit.Bad, bold: true);
         state.Margin = new(0, 8, 0, 6);
         stack.Children.Add(state);
