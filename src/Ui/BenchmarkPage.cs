@@ -60,14 +60,14 @@ namespace Signpost.Ui
                       "of questions that got a proper reply. The ranking goes by the cached and uncached middle " +
                       "values together; services that dropped more than 5% of the questions are placed below the " +
                       "ones that did not.", 12, Kit.Faint, false, true),
-                Kit.Line_(10, _export, _exportAll, _exportNote)), 16);
+                Kit.SideBySide(10, _export, _exportAll, _exportNote)), 16);
 
             _runs = new Cells(("Run", 1.4, false), ("Adapter", 1.0, false), ("Services", 0.6, true),
                 ("Fastest", 1.6, false), ("", 0, true));
 
             Content = Kit.Stack(14,
                 Kit.Card(Kit.Stack(12,
-                    Kit.Line_(12, _run, _cancel, _progress),
+                    Kit.SideBySide(12, _run, _cancel, _progress),
                     _meter,
                     Kit.T($"Signpost sends each service the same {Bench.QueriesPerService} questions, directly and not " +
                           "through Windows: popular names it will have cached, made-up names it has to fetch fresh, " +
@@ -215,7 +215,7 @@ namespace Signpost.Ui
                     Kit.T(r.Adapter, 12.5, Kit.Dim),
                     Kit.T($"{r.Services}", 12.5, Kit.Dim),
                     Kit.T(r.Best, 12.5, Kit.Dim),
-                    Kit.Line_(8, show, cmp, del));
+                    Kit.SideBySide(8, show, cmp, del));
             }
             if (runs.Count == 0) _runs.Empty("No runs yet. Press \"Run benchmark\" above.");
 

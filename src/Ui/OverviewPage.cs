@@ -38,7 +38,7 @@ public sealed class OverviewPage : PageBase
 			Kit.Titled("Response time of the DNS in use, last 24 hours", _chart),
 			Kit.Card(Kit.Stack(8, Kit.Caption("From your last benchmark"), _adviceHead, _advice, _adviceButton), 16),
 			Kit.Titled("This PC's adapters", _adapters),
-			Kit.Card(Kit.Line_(10, toolbar, flush, switchB, _toolNote), 16));
+			Kit.Card(Kit.SideBySide(10, toolbar, flush, switchB, _toolNote), 16));
 	}
 
 	/// <summary>

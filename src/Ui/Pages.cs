@@ -34,7 +34,7 @@ public sealed class LookupPage : PageBase
         _name.KeyDown += async (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) await Look(); };
 
         Content = Kit.Stack(14,
-            Kit.Card(Kit.Stack(12, Kit.Line_(12, _name, _go, _note), _types,
+            Kit.Card(Kit.Stack(12, Kit.SideBySide(12, _name, _go, _note), _types,
                 Kit.Caption("Ask these services"), _services,
                 Kit.T("The question goes straight to each ticked service, not through Windows, and the answers are shown side by side. " +
                       "Differences are normal for big sites, which hand out different addresses in different places; a filtering service answering differently from the rest is the filter at work.",
@@ -167,7 +167,7 @@ public sealed class HistoryPage : PageBase
             Kit.Titled("Changes to this PC's DNS settings",
                 Kit.Stack(8, _changes, Kit.T("Changes Signpost made itself are listed too, so the record is complete. A change by anything else also raises a notice, unless that is switched off in Settings.", 12, Kit.Faint, wrap: true))),
             Kit.Card(Kit.Stack(8,
-                Kit.Line_(10, exportCsv, exportAll, exportIncidents, _exportNote),
+                Kit.SideBySide(10, exportCsv, exportAll, exportIncidents, _exportNote),
                 Kit.T("Every five minutes Signpost times four lookups against the DNS this PC is using: three popular names and one made-up name that has to be fetched fresh. While " +
                       "something is wrong it checks every minute. Nothing recorded is ever deleted.", 12, Kit.Faint, wrap: true))));
     }

@@ -61,7 +61,7 @@ public sealed class ServicesPage : PageBase
         Content = Kit.Stack(14,
             Kit.Card(Kit.Stack(10,
                 _formTitle, fields, fields6,
-                Kit.Line_(10, _save, _cancel, _note),
+                Kit.SideBySide(10, _save, _cancel, _note),
                 Kit.T("A service needs at least one address. Your own services take part in the benchmark and can be switched to like any other.", 12, Kit.Faint, wrap: true))),
             Kit.Titled("Every service Signpost knows",
                 Kit.Stack(10, _list, Kit.T("The built-in addresses were each taken from the provider's own published page, named under each service, and checked on 10 October 2026. A service that filters is a separate entry from the same provider's plain one, because it is a separate set of servers.", 12, Kit.Faint, wrap: true))));
@@ -106,7 +106,7 @@ public sealed class ServicesPage : PageBase
                     App.Data.DeleteCustom(s.CustomId);
                     App.Refresh();
                 };
-                act = Kit.Line_(8, edit, del);
+                act = Kit.SideBySide(8, edit, del);
             }
 
             _list.Add(Kit.Named(Kit.T(s.Name, 12.5, null, true), tags),

@@ -55,11 +55,11 @@ public sealed class SwitchPage : PageBase
                 _chosen,
                 _chosenDetail,
                 _encrypt,
-                Kit.Line_(12, _apply, _note),
+                Kit.SideBySide(12, _apply, _note),
                 Kit.T("Changing DNS settings needs an administrator, so Windows will ask for permission at that moment. " +
                       "Signpost then sets IPv4 and IPv6 on the chosen adapters, empties the DNS cache and resolves a test name. " +
                       "If names stop resolving, it puts the previous settings back by itself and says so.", 12, Kit.Faint, italic: true),
-                Kit.Line_(10, _profileName, _save, _profileNote)), 16),
+                Kit.SideBySide(10, _profileName, _save, _profileNote)), 16),
             Kit.Titled("Profiles", Kit.Stack(8, _profiles,
                 Kit.T("Profiles are also in the menu of Signpost's icon in the notification area.", 12, Kit.Faint, italic: true))),
             Kit.Card(Kit.Stack(10,
@@ -68,7 +68,7 @@ public sealed class SwitchPage : PageBase
                 _restoreAll,
                 _restoreNote,
                 Kit.T("Before Signpost changes an adapter for the first time it records that adapter's settings exactly: automatic from the router, or the specific addresses. \"Restore original\" puts them back.", 12, Kit.Faint, italic: true)), 16),
-            Kit.Card(Kit.Line_(12, flush, _flushNote), 16));
+            Kit.Card(Kit.SideBySide(12, flush, _flushNote), 16));
     }
 
     public override void Shown()
@@ -150,7 +150,7 @@ public sealed class SwitchPage : PageBase
             // Stored adapter ids that no longer match a connected adapter are still listed, as a
             // placeholder phrase, so the profile's full target list stays visible.
             var targets = p.Adapters.Count == 0 ? "The active adapter" : string.Join(", ", p.Adapters.Select(id => d.Adapters.FirstOrDefault(a => a.Id == id)?.Name ?? "an adapter not connected now"));
-            _profiles.Add(Kit.T(p.Name, 12.5, bold: true), Kit.T(p.ServiceName + (p.Encrypted ? " (encrypted)" : ""), 12.5, Kit.Dim), Kit.T(targets, 12.5, Kit.Dim), Kit.Line_(8, apply, delete));
+            _profiles.Add(Kit.T(p.Name, 12.5, bold: true), Kit.T(p.ServiceName + (p.Encrypted ? " (encrypted)" : ""), 12.5, Kit.Dim), Kit.T(targets, 12.5, Kit.Dim), Kit.SideBySide(8, apply, delete));
         }
         if (d.Profiles.Count == 0) _profiles.Empty("No profiles yet. Choose adapters and a service above, type a name beside \"Save as profile\" and press it.");
 
@@ -169,7 +169,7 @@ public sealed class SwitchPage : PageBase
             var dot = Kit.Glyph(current ? "\uE73E" : "", 13, Kit.Accent); dot.Width = 22;
             var named = Kit.Named(Kit.T(name, 13, current ? Kit.Accent : Kit.Fg, bold: current), tags);
             named.Width = 300;
-            var row = Kit.ClickRow(Kit.Line_(0, dot, named, Kit.T(detail, 12.5, Kit.Dim)), () =>
+            var row = Kit.ClickRow(Kit.SideBySide(0, dot, named, Kit.T(detail, 12.5, Kit.Dim)), () =>
             {
                 _selected = key;
                 _note.Text = "";
