@@ -454,7 +454,7 @@ public partial class App : System.Windows.Application
 
     void Capture(string file)
     {
-        var visual = (System.Windows.FrameworkElement)((System.Windows.Controls.ContentControl)_window!).Content!;
+        var visual = (System.Windows.FrameworkElement)_window!.Content!;
         var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(visual);
         // The bitmap size is the element size in device pixels, so captures keep full resolution
         // on scaled displays.

@@ -33,7 +33,7 @@ public static class Program
         if (args.Contains("--restore"))
         {
             using var db = new Db();
-            Core.JobResult done = Switcher.Restore(db).GetAwaiter().GetResult();
+            JobResult done = Switcher.Restore(db).GetAwaiter().GetResult();
             Log.Write("Restore: " + done.Message);
             return done.Ok ? 0 : 1;
         }
@@ -125,16 +125,16 @@ public static class Program
             // Exit codes: 0 applied, 3 failed and rolled back, 1 failed otherwise.
             return done.Ok ? 0 : done.RolledBack ? 3 : 1;
         }
-        var ea = Arg(args, "--export");
-        if (ea != null)
+        var exportDir = Arg(args, "--export");
+        if (exportDir != null)
         {
             if (!Licensing.Full) return Locked;
-            Directory.CreateDirectory(ea);
+            Directory.CreateDirectory(exportDir);
             using var db = new Db();
-            int b = Export.Benchmarks(db, null, Path.Combine(ea, "signpost-benchmarks.csv"));
+            int b = Export.Benchmarks(db, null, Path.Combine(exportDir, "signpost-benchmarks.csv"));
             // The range runs from zero to half of long.MaxValue, which covers all history.
-            int h = Export.History(db, 0L, long.MaxValue / 2, Path.Combine(ea, "signpost-history.csv"));
-            Log.Write($"Export: {b} benchmark rows and {h} history rows to {ea}.");
+            int h = Export.History(db, 0L, long.MaxValue / 2, Path.Combine(exportDir, "signpost-history.csv"));
+            Log.Write($"Export: {b} benchmark rows and {h} history rows to {exportDir}.");
             return 0;
         }
 
