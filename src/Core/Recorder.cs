@@ -44,7 +44,7 @@ public sealed class Recorder
 				Log.Write("History check: " + e);
 			}
 			// Wait for the next check, ending early if asked to stop or woken
-			System.Threading.WaitHandle.WaitAny(new[] { stop.WaitHandle, _wake }, TimeSpan.FromSeconds(next));
+			WaitHandle.WaitAny(new[] { stop.WaitHandle, _wake }, TimeSpan.FromSeconds(next));
 		}
 	}
 
@@ -183,18 +183,18 @@ public sealed class Recorder
 				if (known.Adapters.TryGetValue(id, out var was))
 				{
 					// The configured servers changed.
-					bool auto = !k.Config.Same(was.Config);
+					bool configChanged = !k.Config.Same(was.Config);
 					// The configuration is the same and the gateway unchanged, but the servers actually in use differ.
-					bool grant = !auto && k.Gateway != "" && k.Gateway == was.Gateway && !k.Effective.SequenceEqual(was.Effective);
-					if (auto || grant)
+					bool inUseChanged = !configChanged && k.Gateway != "" && k.Gateway == was.Gateway && !k.Effective.SequenceEqual(was.Effective);
+					if (configChanged || inUseChanged)
 					{
 						// Checked again because Signpost may have started applying its own change
 						// during this round.
 						if (Switcher.Busy) return;
-						string was_ = Describe(was), is_ = Describe(k);
-						db.AddChange(new Change { Ts = Fmt.Now, Adapter = k.Name, Was = was_, Now = is_, BySignpost = false, Note = first ? "While Signpost was not running" : "" });
-						Log.Write($"DNS settings of {k.Name} changed outside Signpost: {was_} -> {is_}");
-						if (cfg.ChangeOn) db.AddAlert(Fmt.Now, "change", "DNS settings were changed", $"{k.Name}: was {was_}; now {is_}. Signpost did not make this change{(first ? "; it happened while Signpost was not running" : "")}.", "History");
+						string before = Describe(was), after = Describe(k);
+						db.AddChange(new Change { Ts = Fmt.Now, Adapter = k.Name, Was = before, Now = after, BySignpost = false, Note = first ? "While Signpost was not running" : "" });
+						Log.Write($"DNS settings of {k.Name} changed outside Signpost: {before} -> {after}");
+						if (cfg.ChangeOn) db.AddAlert(Fmt.Now, "change", "DNS settings were changed", $"{k.Name}: was {before}; now {after}. Signpost did not make this change{(first ? "; it happened while Signpost was not running" : "")}.", "History");
 					}
 				}
 		}

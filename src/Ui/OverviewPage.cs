@@ -22,8 +22,8 @@ public sealed class OverviewPage : PageBase
 	public OverviewPage()
 	{
 		_adviceButton.Click += (_, _) => Kit.Navigate?.Invoke("Benchmark");
-		var toolbar = Kit.Ghost("Check now");
-		toolbar.Click += (_, _) => Kit.CheckNow?.Invoke();
+		var check = Kit.Ghost("Check now");
+		check.Click += (_, _) => Kit.CheckNow?.Invoke();
 		var flush = Kit.Ghost("Flush DNS cache");
 		flush.Click += (_, _) =>
 		{
@@ -31,14 +31,14 @@ public sealed class OverviewPage : PageBase
 			_toolNote.Foreground = ok ? Kit.Good : Kit.Bad;
 			_toolNote.Text = ok ? "The DNS cache was emptied." : "The DNS cache could not be emptied.";
 		};
-		var switchB = Kit.Ghost("Switch DNS…");
-		switchB.Click += (_, _) => Kit.Navigate?.Invoke("Switch");
+		var switchDns = Kit.Ghost("Switch DNS…");
+		switchDns.Click += (_, _) => Kit.Navigate?.Invoke("Switch");
 		Content = Kit.Stack(14,
 			Kit.Tiles(_service, _latest, _day, _state),
 			Kit.Titled("Response time of the DNS in use, last 24 hours", _chart),
 			Kit.Card(Kit.Stack(8, Kit.Caption("From your last benchmark"), _adviceHead, _advice, _adviceButton), 16),
 			Kit.Titled("This PC's adapters", _adapters),
-			Kit.Card(Kit.SideBySide(10, toolbar, flush, switchB, _toolNote), 16));
+			Kit.Card(Kit.SideBySide(10, check, flush, switchDns, _toolNote), 16));
 	}
 
 	/// <summary>
