@@ -46,7 +46,7 @@ namespace Signpost.Ui
             _switch.Click += (_, _) => { SwitchPage.Preselect = _pick; Kit.Navigate?.Invoke("Switch"); };
 
             _adviceCard = Kit.Card(Kit.Stack(8, Kit.Caption("Recommendation"), _head, _why, _extra, _switch,
-                Kit.T("These results reflect this PC, on this network, right now. Another network, another time of day or another country can rank the same services differently, so run it again where and when it matters.",
+                Kit.T(Bench.Caveat,
                     12, Kit.Faint, false, true)), 16);
 
             _chartCard = Kit.Titled("Lookup times", _bars);

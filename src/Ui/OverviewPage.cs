@@ -99,7 +99,7 @@ public sealed class OverviewPage : PageBase
 				// agree.
 				var r = App.Data.Runs().First(x => x.Id == run);
 				_adviceHead.Text = rec.Headline;
-				_advice.Text = $"{rec.Why} {rec.Extra}".Trim() + "\nMeasured " + Fmt.When(r.Ts, d.Now) + ". These results reflect this PC, on this network, right now. Another network, another time of day or another country can rank the same services differently, so run it again where and when it matters.";
+				_advice.Text = $"{rec.Why} {rec.Extra}".Trim() + "\nMeasured " + Fmt.When(r.Ts, d.Now) + ". " + Bench.Caveat;
 				_adviceButton.Content = "Open the benchmark";
 			}
 		}
