@@ -24,7 +24,7 @@ public sealed class LineChart : FrameworkElement
 	public double GapSec = 300;
 	public bool Markers;
 	/// <summary>Level lines drawn across the plot: what a value is judged against.</summary>
-	public List<(double, string)> Refs = new();
+	public List<(double Value, string Label)> Refs = new();
 	Point? _hover;
 	static readonly Typeface Face = new("Segoe UI");
 
@@ -154,7 +154,7 @@ public sealed class LineChart : FrameworkElement
 					if (!double.IsNaN(s.Values[i]) && Times[i] >= from && Times[i] <= to)
 						dc.DrawEllipse(s.Stroke, null, new Point(ox(Times[i]), oy(s.Values[i])), 2.6, 2.6);
 		}
-		foreach (var (v, label) in Refs.Where(r => r.Item1 > yMin && r.Item1 < yMax))
+		foreach (var (v, label) in Refs.Where(r => r.Value > yMin && r.Value < yMax))
 		{
 			var dash = new Pen(Kit.Dim, 1) { DashStyle = new DashStyle([4, 4], 0) };
 			var gy = Math.Round(oy(v)) + 0.5;

@@ -110,19 +110,19 @@ public sealed class SettingsPage : PageBase
         if (!_loaded) return;
 
         // Check every limit before saving any
-        var checks = new[] { (_slow, 20, 5000), (_minutes, 1, 120) };
+        var checks = new[] { (Box: _slow, Min: 20, Max: 5000), (Box: _minutes, Min: 1, Max: 120) };
         var vals = new int[2];
         for (var i = 0; i < 2; i++)
         {
             // Every value is checked before anything is written, so one bad box leaves all stored
             // settings as they were.
-            if (!int.TryParse(checks[i].Item1.Text.Trim(), out vals[i])
-                || vals[i] < checks[i].Item2 || vals[i] > checks[i].Item3)
+            if (!int.TryParse(checks[i].Box.Text.Trim(), out vals[i])
+                || vals[i] < checks[i].Min || vals[i] > checks[i].Max)
             {
                 _saved.Foreground = Kit.Bad;
                 // The message quotes the untrimmed text so the user sees what they actually typed.
-                _saved.Text = $"\"{checks[i].Item1.Text}\" is not valid. Enter a whole number from {checks[i].Item2} to {checks[i].Item3}.";
-                checks[i].Item1.Focus();
+                _saved.Text = $"\"{checks[i].Box.Text}\" is not valid. Enter a whole number from {checks[i].Min} to {checks[i].Max}.";
+                checks[i].Box.Focus();
                 return;
             }
         }
